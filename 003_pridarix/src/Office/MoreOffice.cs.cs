@@ -1,0 +1,9 @@
+namespace pridarix.Office;
+
+class Process {
+    internal static void Start(string docFileName) {
+        // The file name is shell-executed so its associated application opens it; the process is
+        // not awaited.
+        var _ = System.Diagnostics.Process.Start(docFileName);
+    }
+}

@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+
+using pridarix.Common;
+
+namespace pridarix.Server
+{
+  class FileList : List<FileItem>
+  {
+    protected new void Add (FileItem item)
+    {
+      base.Add (item);
+    }
+
+    internal void Add (string fileName)
+    {
+      var ficheck = Find (fileName);
+      if (ficheck != null)
+        throw new DevException (string.Format ("Filename {0} already in the list", Tools.FFN (fileName)));
+
+      Add (new FileItem (new Office.File (fileName)));
+    }
+
+    internal FileItem Find (string fileName)
+    {
+      var lower = fileName.ToLower ();
+      return Find (i => i.File.FileName.ToLower ().Equals (lower));
+    }
+    internal FileItem FindByLockFile (string fileName)
+    {
+      var lower = fileName.ToLower ();
+      return Find (i => i.File.LockFileName.ToLower ().Equals (lower));
+    }
+
+    public void DetectUnlockedFiles ()
+    {
+      foreach (var itm in this)
+      {
+        if (itm.CheckUnlockable ())
+        {
+          Remove (itm);
+          DetectUnlockedFiles ();
+          break;
+        }
+      }
+    }
+
+  }
+}

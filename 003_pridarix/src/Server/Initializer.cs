@@ -1,0 +1,60 @@
+using System.IO;
+
+using pridarix.Common;
+using pridarix;
+
+using log4net;
+
+using TQEx = System.Threading.Tasks;
+
+
+namespace pridarix.Server
+{
+  class Initializer
+  {
+    private static readonly ILog Log = LogManager.GetLogger ("Initializer");
+
+    #region Properties
+    internal FileList FileList { get; private set; }
+  
+    #endregion
+
+    #region Constructor
+
+    internal Initializer (FileList fileList)
+    {
+      FileList = fileList;
+
+      try
+      {
+        ReadExistingFiles ();
+      }
+      finally
+      {
+      }
+    }
+
+    
+    #endregion
+
+    private void ReadExistingFiles ()
+    {
+      var filelist = Directory.GetFiles (Global.XOptions.DocWorkFolder, "*", SearchOption.AllDirectories);
+
+      foreach (var file in filelist)
+      {
+        if (Office.File.IsLockFile (file))
+          continue;
+
+        Analyzer.OnFileCreated (FileList, file);
+      }
+
+      foreach (var file in filelist)
+      {
+        if (Office.File.IsLockFile (file))
+          Analyzer.OnFileCreated (FileList, file);
+      }
+
+    }
+  }
+}
