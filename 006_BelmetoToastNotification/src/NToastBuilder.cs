@@ -1,5 +1,4 @@
 using Microsoft.Toolkit.Uwp.Notifications;
-using Belmeto.UI.Windows.Input;
 using System;
 using Windows.Data.Xml.Dom;
 using Windows.UI.Notifications;

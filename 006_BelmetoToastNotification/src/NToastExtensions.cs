@@ -1,6 +1,5 @@
 using Microsoft.Toolkit.Uwp.Notifications;
 using Belmeto.UI.Assets;
-using Belmeto.UI.Windows.Input;
 using System;
 using System.Collections.Generic;
 using Windows.Data.Xml.Dom;
@@ -23,6 +22,10 @@ namespace Belmeto.Toast.Notification
         Chat,
         ZaldaTor,
         Dms,
+        Important,
+        Success,
+        PRIDARIX,
+        AppLogoOverride,
     }
 
     public static class NToastExtensions

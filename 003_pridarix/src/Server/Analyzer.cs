@@ -1,3 +1,4 @@
+using Belmeto;
 using pridarix.Common;
 using pridarix.Office;
 using Belmeto.Toast.Notification;

@@ -2,9 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
+using Dms.Common.Configuration.Registry;
 using Dms.Common.CSProtocol.WS.Driver;
 using pridarix.Common;
 using log4net;
+using Belmeto;
 using Belmeto.Configuration.Application;
 
 namespace pridarix.Server {
@@ -21,14 +23,14 @@ namespace pridarix.Server {
 
         internal Detector() {
             Log.Debug($"Detector {AssemblyHelper.EntryAssembly.GetName().Version}");
-            var scanPath = ClientSuiteSetupRegConfig.Instance.TwainScan;
+            var scanPath = ClientSetupRegConfig.Instance.TwainScan;
             if (string.IsNullOrEmpty(scanPath))
                 Log.Debug("TwainScan support disabled.");
             else {
                 if (!File.Exists(scanPath))
                     Log.Warn("TwainScan does not exist!? " + scanPath);
                 else
-                    Log.Debug("TwainScan " + ClientSuiteSetupRegConfig.Instance.TwainScanVersionString + " support active.");
+                    Log.Debug("TwainScan " + ClientSetupRegConfig.Instance.TwainScanVersionString + " support active.");
             }
             // NAPS2 settings are taken from the registry on every construction. TwainScan is only
             // checked and logged here.
@@ -190,13 +192,13 @@ namespace pridarix.Server {
             FileList.DetectUnlockedFiles();
         }
         public static void UpdateConfigFromRegistry() {
-            Dms.NAPS2.Naps2PathHelper.DefaultConsoleExePath = ClientSuiteSetupRegConfig.Instance.Naps2ConsoleExePath;
+            Dms.NAPS2.Naps2PathHelper.DefaultConsoleExePath = ClientSetupRegConfig.Instance.Naps2ConsoleExePath;
             // Null values are still assigned above, clearing earlier settings; only non-null
             // values are logged.
             if (Dms.NAPS2.Naps2PathHelper.DefaultConsoleExePath != null) {
                 Log.Debug("Default NAPS2 path is " + Dms.NAPS2.Naps2PathHelper.DefaultConsoleExePath);
             }
-            Dms.NAPS2.Naps2PathHelper.CustomExeArguments = ClientSuiteSetupRegConfig.Instance.Naps2Arguments;
+            Dms.NAPS2.Naps2PathHelper.CustomExeArguments = ClientSetupRegConfig.Instance.Naps2Arguments;
             if (Dms.NAPS2.Naps2PathHelper.CustomExeArguments != null) {
                 Log.Debug("Default NAPS2 arguments is " + Dms.NAPS2.Naps2PathHelper.CustomExeArguments);
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 
+using Belmeto;
 using pridarix.Common;
 
 namespace pridarix.Server

@@ -5,7 +5,6 @@ using System.Threading;
 using Dms.Common.Threading;
 using pridarix.Common;
 using log4net;
-using Belmeto.Java;
 
 namespace pridarix.Server
 {

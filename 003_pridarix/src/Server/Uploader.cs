@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.IO;
 using System.Text;
+using Belmeto;
 using pridarix.Common;
 
 using log4net;

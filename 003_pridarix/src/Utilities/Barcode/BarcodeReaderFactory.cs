@@ -1,5 +1,6 @@
 using System;
 using pridarix.Common;
+using pridarix.Setup;
 
 namespace pridarix.Utilities.Barcode
 {

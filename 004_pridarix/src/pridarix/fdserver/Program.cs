@@ -40,7 +40,7 @@ namespace pridarix.fdserver
                 var debugConsole = new TextWriterTraceListener(Console.Out);
                 Debug.Listeners.AddRange(new TraceListener[] {debugConsole});
 
-                Log.Debug($"User={WindowsIdentity.GetCurrent().Name}, Owner={WindowsIdentity.GetCurrent().Owner}, " +
+                Log.Debug($"User={WindowsIdentity.GetCurrent().Name}, " +
                           $"IsElevated={RunContext.IsElevated}, Is64BitProcess={Environment.Is64BitProcess}, " +
                           $"Is64BitOperatingSystem={Environment.Is64BitOperatingSystem}");
 
@@ -149,7 +149,7 @@ namespace pridarix.fdserver
         /// </summary>
         private static void SelfCheck()
         {
-            Console.WriteLine($"SelfCheck. User={WindowsIdentity.GetCurrent().Name}, Owner={WindowsIdentity.GetCurrent().Owner}, " +
+            Console.WriteLine($"SelfCheck. User={WindowsIdentity.GetCurrent().Name}, " +
                               $"IsElevated={RunContext.IsElevated}, Is64BitProcess={Environment.Is64BitProcess}, " +
                               $"Is64BitOperatingSystem={Environment.Is64BitOperatingSystem}");
 

@@ -7,6 +7,7 @@ namespace pridarix.Server.WS.Services
   using System.Threading.Tasks;
 
   using Dms.AutoUpdate.FeedStoreTransport;
+  using Dms.Common.Configuration.Registry;
   using Dms.Common.CSProtocol;
   using Dms.Common.CSProtocol.WS;
   using Dms.Common.CSProtocol.WS.Driver;
@@ -68,7 +69,7 @@ namespace pridarix.Server.WS.Services
         Dms.NAPS2.Naps2PathHelper.Instance.Reload ();
 
         ScanRegConfig.Instance.ReadConfig ();
-        ClientSuiteSetupRegConfig.Instance.ReadConfig ();
+        ClientSetupRegConfig.Instance.ReadConfig ();
 
         Detector.UpdateConfigFromRegistry ();
       }
@@ -211,7 +212,7 @@ namespace pridarix.Server.WS.Services
 
       public Features ()
       {
-        TwainScan = File.Exists (ClientSuiteSetupRegConfig.Instance.TwainScan) ? ClientSuiteSetupRegConfig.Instance.TwainScanVersionString ?? "1.0" : null;
+        TwainScan = File.Exists (ClientSetupRegConfig.Instance.TwainScan) ? ClientSetupRegConfig.Instance.TwainScanVersionString ?? "1.0" : null;
         WiaScan = (int)ScanRegConfig.Instance.WiaMode != 0;
       }
     }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using Dms.Common.Configuration.Registry;
 using Dms.Common.CSProtocol.WS;
 using Dms.Common.CSProtocol;
 using pridarix.Common;
@@ -242,7 +243,7 @@ namespace pridarix.Server.WS.Services.TwainScan.ntclscan
 		/// </summary>
 		public static string GetTempDirectory()
 		{
-			string ntclScanPath = ClientSuiteSetupRegConfig.Instance.TwainScan;
+			string ntclScanPath = ClientSetupRegConfig.Instance.TwainScan;
 			if (string.IsNullOrEmpty(ntclScanPath))
 			{
 				throw new Exception("TwainScan support not installed!");

@@ -6,7 +6,7 @@ using Dms.Common.CSProtocol;
 using Dms.Common.CSProtocol.WS;
 using Dms.Common.Server;
 using pridarix.Server.WS.Services.TwainScan;
-using pridarix.Server.WS.Services.TwainScan.ScanService;
+using static pridarix.Server.WS.Services.TwainScan.ScanService;
 using pridarix.Server.WS.Services.TwainScan.ntclscan;
 using pridarix.Utilities;
 using Newtonsoft.Json;

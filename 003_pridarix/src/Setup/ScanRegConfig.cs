@@ -17,23 +17,25 @@ namespace pridarix.Setup
     /// Only members with JsonProperty appear in the logged JSON, which leaves Slots out.
     /// </summary>
     [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
-    internal class _RegConfig : INotifyPropertyChanged
+    internal class ScanRegConfig : INotifyPropertyChanged
     {
-        private static _RegConfig _instance;
+        private static ScanRegConfig _instance;
 
-        public static _RegConfig Instance
+        public static ScanRegConfig Instance
         {
             // Created on first access. Construction already reads the registry.
-            get { return _instance ?? (_instance = new _RegConfig()); }
+            get { return _instance ?? (_instance = new ScanRegConfig()); }
         }
 
-        private _RegConfig()
+        private ScanRegConfig()
         {
             var userDomain = Environment.GetEnvironmentVariable("USERDOMAIN");
             // This is set before ReadConfig, so whatever ReadConfig assigns to UseDevWebServer
             // takes precedence.
             if (userDomain == "VALBENO" || userDomain == "MATRIX") _useDevWebServer = true;
             ReadConfig();
+            // From now on each changed setting is written back; "Slots" only mirrors the slots.
+            PropertyChanged += (sender, e) => { if (e.PropertyName != "Slots") Save(e.PropertyName); };
         }
 
         bool _useDevWebServer;
@@ -147,6 +149,16 @@ namespace pridarix.Setup
             set { if (_bw != value) { _bw = value; OnPropertyChanged("BWThreshold"); } }
         }
 
+        private string _lastBaseUri;
+
+        [JsonProperty("lastBaseUri")]
+        [Config("LastBaseUri", RegistryValueKind.String)]
+        public string LastBaseUri
+        {
+            get { return _lastBaseUri; }
+            set { if (_lastBaseUri != value) { _lastBaseUri = value; OnPropertyChanged("LastBaseUri"); } }
+        }
+
         private BarcodeDriver _barcodeDriver;
 
         [Category("Barcode")]
@@ -167,7 +179,7 @@ namespace pridarix.Setup
         }
 
 
-        private static readonly log4net.ILog Log = LogManager.GetLogger("_RegConfig");
+        private static readonly log4net.ILog Log = LogManager.GetLogger("ScanRegConfig");
 
         public int OpenRegistryEditor()
         {
@@ -199,13 +211,13 @@ namespace pridarix.Setup
         /// Slots is never stored. The constructor's ReadConfig can use this list because static
         /// initialisers have run before the first Instance access.
         /// </summary>
-        static readonly PropertyInfo[] ConfigProps = typeof(_RegConfig)
+        static readonly PropertyInfo[] ConfigProps = typeof(ScanRegConfig)
             .GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
             .Where(pi => pi.GetCustomAttributes(typeof(ConfigAttribute), false).Any()).ToArray();
 
         public void WriteConfig(bool onlyWhenNotExist)
         {
-            Log.Debug("_RegConfig.WriteConfig()");
+            Log.Debug("ScanRegConfig.WriteConfig()");
             foreach (var prop in ConfigProps)
             {
                 // A null value is logged as an empty string after the equals sign.
@@ -219,7 +231,7 @@ namespace pridarix.Setup
 
         public void ReadConfig()
         {
-            Log.Debug("_RegConfig.ReadConfig()");
+            Log.Debug("ScanRegConfig.ReadConfig()");
 
             foreach (var prop in ConfigProps)
             {
