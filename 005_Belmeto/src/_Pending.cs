@@ -72,28 +72,3 @@ namespace Belmeto.Wia.Api
         public static ConnectedDeviceInfo CreateFromSimulated(string deviceId, bool legacy) => throw new NotImplementedException();
     }
 }
-
-namespace Belmeto.UI.Assets
-{
-    public static class AssetResources
-    {
-        public class Item { public Uri TempFilePathUri => throw new NotImplementedException(); }
-        public static Item DmsIcon { get; }
-        public static Item ZaldaTorWhiteIcon { get; }
-        public static class MaterialOutline
-        {
-            public static Item info_white_48dp, warning_white_48dp, error_white_48dp, library_books_white_48dp,
-                photo_white_48dp, scanner_white_48dp, chat_bubble_outline_white_48dp;
-        }
-    }
-}
-
-namespace Belmeto.UI.Windows
-{
-    public class HiddenApplication
-    {
-        public HiddenApplication() => throw new NotImplementedException();
-        public System.Threading.EventWaitHandle CloseRequestEvent { get; }
-        public System.Threading.EventWaitHandle CloseCompletedEvent { get; }
-    }
-}
