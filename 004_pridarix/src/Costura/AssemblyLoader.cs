@@ -71,16 +71,21 @@ namespace Costura
         {
             var executingAssembly = Assembly.GetExecutingAssembly();
             // Only names ending in ".compressed" are inflated. Both source streams are disposed on
-            // return, so the content is copied into memory and rewound to position 0 first.
+            // return, so the content is copied into memory and rewound to position 0 first. A
+            // missing resource (a symbol file the table names but the package lacks) gives null.
             if (fullName.EndsWith(".compressed"))
             {
                 using (var stream = executingAssembly.GetManifestResourceStream(fullName))
-                using (var compressStream = new DeflateStream(stream, CompressionMode.Decompress))
                 {
-                    var ms = new MemoryStream();
-                    CopyTo(compressStream, ms);
-                    ms.Position =0;
-                    return ms;
+                    if (stream == null)
+                        return null;
+                    using (var compressStream = new DeflateStream(stream, CompressionMode.Decompress))
+                    {
+                        var ms = new MemoryStream();
+                        CopyTo(compressStream, ms);
+                        ms.Position =0;
+                        return ms;
+                    }
                 }
             }
             // Returns null when no such resource exists.
