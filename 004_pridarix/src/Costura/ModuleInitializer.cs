@@ -1,4 +1,4 @@
-using System.IO;
+using System;
 using System.Runtime.CompilerServices;
 
 namespace Costura
@@ -7,22 +7,29 @@ namespace Costura
     {
         /// <summary>
         /// Runs when fdserver.exe is loaded, before Main: its libraries are then served from its
-        /// embedded resources, and logging is configured.
+        /// embedded resources, and logging is configured once log4net is loaded.
         /// </summary>
         [ModuleInitializer]
         internal static void Initialize()
         {
             AssemblyLoader.Attach();
-            ConfigureLogging();
+            AppDomain.CurrentDomain.AssemblyLoad += OnAssemblyLoad;
         }
 
         /// <summary>
-        /// The log4net settings of fdserver.exe.config, read from the file: the configuration
-        /// system is not ready yet. A method of its own, so log4net loads after the loader is attached.
+        /// log4net is configured from fdserver.exe.config when it is loaded. Not earlier: the
+        /// configuration system of Mono does not work before Main.
         /// </summary>
+        private static void OnAssemblyLoad(object sender, AssemblyLoadEventArgs args)
+        {
+            if (args.LoadedAssembly.GetName().Name != "log4net")
+                return;
+            AppDomain.CurrentDomain.AssemblyLoad -= OnAssemblyLoad;
+            ConfigureLogging();
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void ConfigureLogging() =>
-            log4net.Config.XmlConfigurator.Configure(new FileInfo(typeof(ModuleInitializer).Assembly.Location + ".config"));
+        private static void ConfigureLogging() => log4net.Config.XmlConfigurator.Configure();
     }
 }
 
