@@ -73,6 +73,9 @@ namespace pridarix.Server.WS.Services
                 case "WIADeviceSettings":
                     return new WIADeviceSettingsService(ParseJson<WIADeviceSettingsService.Params>(json));
 
+                case "WIASlotConfig":
+                    return new WIASlotConfigService(ParseJson<WIASlotConfigService.Params>(json));
+
                 case "WIARegistry":
                     return new WIARegistryService(ParseJson<WIARegistryService.Params>(json));
 
