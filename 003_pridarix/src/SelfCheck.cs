@@ -19,6 +19,7 @@ namespace pridarix
                 () => typeof(Dms.Common.Office.Excel.Helper.ExcelPropExporter),
                 () => typeof(DocumentFormat.OpenXml.OpenXmlElement),
                 () => typeof(Microsoft.Toolkit.Uwp.Notifications.ToastContentBuilder),
+                () => typeof(WIA.DeviceManager),
                 () => typeof(log4net.LogManager),
                 () => typeof(Newtonsoft.Json.JsonConvert),
                 () => typeof(PdfSharp.Pdf.PdfDocument),

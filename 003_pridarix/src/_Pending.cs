@@ -10,18 +10,6 @@ using Dms.Common.CSProtocol.WS;
 
 namespace pridarix.Utilities
 {
-    public static class RegTools
-    {
-        public static void OpenRegistryEditor(string key, Microsoft.Win32.RegistryHive hive, Action<System.Diagnostics.Process> callback) => throw new NotImplementedException();
-    }
-}
-
-namespace pridarix.Utilities.Imaging
-{
-    public static class Thumbnail
-    {
-        public static Image ResizeImage(Image image, int width, int height, bool enlarge) => throw new NotImplementedException();
-    }
 }
 
 namespace pridarix.Server.WS.Services.Pdf
