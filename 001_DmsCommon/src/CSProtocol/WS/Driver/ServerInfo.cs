@@ -27,6 +27,9 @@ namespace Dms.Common.CSProtocol.WS.Driver
         {
             MessageReceived += messageReceived;
             _server = new WebSocketServer(IPAddress.Loopback, port);
+            // WebSocketSharp's own messages (e.g. a page dropping its connection) go to the log,
+            // not to the console.
+            _server.Log.Output = (data, file) => Log.Debug(data.Message);
             _server.AddWebSocketService("/", () => new Connection(this));
         }
 
