@@ -102,7 +102,8 @@ namespace pridarix.Setup
 
         private static void AddEntry(string value)
         {
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RunKey, writable: true))
+            // Created when missing: Windows always has the Run key, Mono's registry starts empty.
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RunKey))
             {
                 if (key != null) {
                     if (key.GetValue(AutoRunIdKey) != null)
