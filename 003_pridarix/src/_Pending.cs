@@ -33,13 +33,3 @@ namespace pridarix.Server.WS.Services.Pdf
         internal class Params { }
     }
 }
-
-namespace pridarix.Server.WS.Services.TwainScan.ntclscan
-{
-    internal class ScanWrapper
-    {
-        public ScanWrapper(Version clientVersion, string transportUid, int preferredUploadIndex) => throw new NotImplementedException();
-        public string sFDelete, sColor, sRes, proproot, tenant, serverPath, sessionId, ScanStatus, UploadResult, UploadThumbResult, fileNamePdf;
-        public void startScan() => throw new NotImplementedException();
-    }
-}
