@@ -131,14 +131,15 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
         /// <summary>
         /// Creates the activator. A process started with "-ToastActivated args" gets
-        /// OnActivated(args) once, on a background thread, after the app has had time to come up.
+        /// OnActivated(args) once, on a background thread, after the app has had time to come up;
+        /// without arguments after it no activation comes.
         /// </summary>
         public static void RegisterActivator<T>() where T : NotificationActivator, new()
         {
             var activator = new T();
             var args = Environment.GetCommandLineArgs();
             var index = Array.IndexOf(args, "-ToastActivated");
-            if (index < 0)
+            if (index < 0 || index == args.Length - 1)
             {
                 return;
             }
