@@ -24,16 +24,6 @@ namespace pridarix.Utilities.Imaging
     }
 }
 
-namespace pridarix.Server.WS.Services.Pdf
-{
-    internal class PdfCombineService : IMessageService
-    {
-        public PdfCombineService(Params args) => throw new NotImplementedException();
-        public ResponseBaseMessage Run() => throw new NotImplementedException();
-        internal class Params { }
-    }
-}
-
 namespace pridarix.Server.WS.Services.TwainScan.ntclscan
 {
     internal class ScanWrapper

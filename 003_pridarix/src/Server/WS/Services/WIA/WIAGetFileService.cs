@@ -31,7 +31,7 @@ namespace pridarix.Server.WS.Services.WIA
         /// as "..\x.jpg" or an absolute path. The trailing separator on the prefix stops a sibling
         /// such as "C:\temp2" from passing as "C:\temp". Case is ignored, as in Windows paths.
         /// </summary>
-        private static string ResolveTempFilePath(string fileName)
+        internal static string ResolveTempFilePath(string fileName)
         {
             string tempDir = ScannerServiceBase.GetTempDirectory();
             string basePath = Path.GetFullPath(string.IsNullOrEmpty(tempDir) ? "." : tempDir);
