@@ -31,18 +31,18 @@ namespace pridarix.Utilities.Barcode
 			// static fields.
 			if (_exportedTypes == null)
 			{
-				string assemblyFileName;
+				Assembly assembly;
 				try
 				{
 					// The DLL is expected in the same folder as the entry assembly.
-					assemblyFileName = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), @"IronBarCode.dll");
+					string assemblyFileName = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), @"IronBarCode.dll");
+					assembly = Assembly.LoadFile(assemblyFileName);
 				}
 				catch (FileNotFoundException e)
 				{
 					throw new Exception("IronBarCode.dll not deployed", e);
 				}
 
-				Assembly assembly = Assembly.LoadFile(assemblyFileName);
 				_exportedTypes = assembly.GetExportedTypes();
 				Type[] enumTypes = _exportedTypes.Where(t => t.IsEnum).ToArray();
 
