@@ -1,3 +1,4 @@
+using Belmeto.Configuration.Application;
 using log4net;
 using Newtonsoft.Json;
 using System;
@@ -34,8 +35,9 @@ namespace pridarix.Utilities.Barcode
 				Assembly assembly;
 				try
 				{
-					// The DLL is expected in the same folder as the entry assembly.
-					string assemblyFileName = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), @"IronBarCode.dll");
+					// The DLL is expected in the same folder as the entry assembly (the program's, as
+					// Program sets it; the runtime's is null in a test runner's domain).
+					string assemblyFileName = Path.Combine(Path.GetDirectoryName(AssemblyHelper.EntryAssembly.Location), @"IronBarCode.dll");
 					assembly = Assembly.LoadFile(assemblyFileName);
 				}
 				catch (FileNotFoundException e)
