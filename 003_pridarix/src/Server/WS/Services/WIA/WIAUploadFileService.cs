@@ -46,7 +46,8 @@ namespace pridarix.Server.WS.Services.WIA
         {
             string tempDir = ScannerServiceBase.GetTempDirectory();
             string basePath = Path.GetFullPath(string.IsNullOrEmpty(tempDir) ? "." : tempDir);
-            string fullPath = Path.GetFullPath(Path.Combine(basePath, fileName));
+            // The page sends Windows names: a backslash separates folders here too (a no-op on Windows).
+            string fullPath = Path.GetFullPath(Path.Combine(basePath, fileName.Replace('\\', Path.DirectorySeparatorChar)));
             string prefix = basePath.EndsWith(Path.DirectorySeparatorChar.ToString()) ? basePath : basePath + Path.DirectorySeparatorChar;
             if (!fullPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) throw new Exception("Invalid file name!");
             return fullPath;
