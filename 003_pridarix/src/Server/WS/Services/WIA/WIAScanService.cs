@@ -201,19 +201,24 @@ namespace pridarix.Server.WS.Services.WIA
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
-                WiaError error;
-                if (WiaErrorCodes.CodeMap.TryGetValue(ex.ErrorCode, out error))
-                {
-                    Log.Error(string.Format("{0:x8}: {1}", error.Code, error.Id), ex);
-                    _errors.Add(error);
-                }
-                else
-                {
-                    Log.Error(ex.ErrorCode.ToString(), ex);
-                    _errors.Add(WiaError.CreateCustom(ex.ErrorCode, ex.Message));
-                }
+                _errors.Add(ToWiaError(ex));
             }
             return resultItems;
+        }
+
+        /// <summary>
+        /// WIA's documented HRESULTs give their mapped error; any other keeps its code and message.
+        /// </summary>
+        internal static WiaError ToWiaError(System.Runtime.InteropServices.COMException ex)
+        {
+            WiaError error;
+            if (WiaErrorCodes.CodeMap.TryGetValue(ex.ErrorCode, out error))
+            {
+                Log.Error(string.Format("{0:x8}: {1}", error.Code, error.Id), ex);
+                return error;
+            }
+            Log.Error(ex.ErrorCode.ToString(), ex);
+            return WiaError.CreateCustom(ex.ErrorCode, ex.Message);
         }
         #endregion
 
