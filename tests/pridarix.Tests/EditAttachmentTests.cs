@@ -169,7 +169,7 @@ namespace pridarix.Tests
                     ctx.Response.Headers.Add(h.Key, h.Value);
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -178,23 +178,29 @@ namespace pridarix.Tests
             return port;
         }
 
-        private static void Send(ClientWebSocket ws, string text) =>
+        internal static void Send(ClientWebSocket ws, string text) =>
             ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(text)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
 
-        private static string Receive(ClientWebSocket ws)
+        internal static string Receive(ClientWebSocket ws)
         {
             var buffer = new byte[8192];
             using (var cts = new CancellationTokenSource(10000))
+            using (var text = new MemoryStream())
             {
-                var r = ws.ReceiveAsync(new ArraySegment<byte>(buffer), cts.Token).Result;
-                return Encoding.UTF8.GetString(buffer, 0, r.Count);
+                WebSocketReceiveResult r;
+                do
+                {
+                    r = ws.ReceiveAsync(new ArraySegment<byte>(buffer), cts.Token).Result;
+                    text.Write(buffer, 0, r.Count);
+                } while (!r.EndOfMessage);
+                return Encoding.UTF8.GetString(text.ToArray());
             }
         }
 
         /// <summary>
         /// The DMS server on a loopback port: each request gets the handler's headers and body.
         /// </summary>
-        private class Dms : IDisposable
+        internal class Dms : IDisposable
         {
             private readonly HttpListener _listener = new HttpListener();
 
