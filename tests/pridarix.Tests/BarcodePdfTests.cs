@@ -15,6 +15,7 @@ using pridarix.Server.WS.Services;
 using pridarix.Setup;
 using pridarix.Utilities.Barcode;
 using Xunit;
+using static pridarix.Tests.TestSupport;
 using ZXing;
 
 namespace pridarix.Tests
@@ -33,7 +34,7 @@ namespace pridarix.Tests
         [Fact]
         public void WIABarcodeWithZXingReadsBothCodes()
         {
-            var reply = WithDriver(0, () => Send($"WIABarcode {{\"tempFileName\":\"{Image(800, 600, true)}\"}}"));
+            var reply = WithDriver(0, () => Dispatch($"WIABarcode {{\"tempFileName\":\"{Image(800, 600, true)}\"}}"));
             Assert.Equal("ZXing", (string)reply["driver"]);
             Assert.Equal(2, (int)reply["totalBarcodeCount"]);
             var file = reply["files"][0];
@@ -46,7 +47,7 @@ namespace pridarix.Tests
         [Fact]
         public void WIABarcodeOnAPageWithoutCodesFindsNone()
         {
-            var reply = WithDriver(0, () => Send($"WIABarcode {{\"tempFileName\":\"{Image(400, 300, false)}\"}}"));
+            var reply = WithDriver(0, () => Dispatch($"WIABarcode {{\"tempFileName\":\"{Image(400, 300, false)}\"}}"));
             Assert.Equal(0, (int)reply["totalBarcodeCount"]);
             Assert.Equal(0, (int)reply["totalErrorCount"]);
             Assert.Null(reply["files"][0]["errors"]);
@@ -55,7 +56,7 @@ namespace pridarix.Tests
         [Fact]
         public void WIABarcodeWithIronBarCodeFindsTheQrCode()
         {
-            var reply = WithDriver(1, () => Send($"WIABarcode {{\"tempFileName\":\"{Image(800, 600, true)}\"}}"));
+            var reply = WithDriver(1, () => Dispatch($"WIABarcode {{\"tempFileName\":\"{Image(800, 600, true)}\"}}"));
             Assert.Equal("IronBarcode", (string)reply["driver"]);
             var code = Assert.Single(reply["files"][0]["barcodes"]);
             Assert.Equal("QR_CODE pridarix-qr", $"{code["format"]} {code["text"]}");
@@ -71,7 +72,7 @@ namespace pridarix.Tests
                 document.AddPage();
                 document.Save(Path.Combine(_dir, pdf));
             }
-            var reply = Send($"PdfCombine {{\"tempFileNames\":[\"{Image(800, 600, false)}\",\"{pdf}\",\"{Image(300, 500, false)}\"]}}");
+            var reply = Dispatch($"PdfCombine {{\"tempFileNames\":[\"{Image(800, 600, false)}\",\"{pdf}\",\"{Image(300, 500, false)}\"]}}");
             var name = (string)reply["tempFileName"];
             try
             {
@@ -80,7 +81,7 @@ namespace pridarix.Tests
                 // An image page takes the image's size (72 dpi when the file gives none).
                 using (var combined = PdfReader.Open(Path.Combine(_dir, name), PdfDocumentOpenMode.Import))
                     Assert.Equal(new[] { 800.0, 595, 595, 300 }, combined.Pages.Cast<PdfPage>().Select(p => Math.Round(p.Width.Point)));
-                var file = Send($"WIAGetFile {{\"tempFileName\":\"{name}\"}}");
+                var file = Dispatch($"WIAGetFile {{\"tempFileName\":\"{name}\"}}");
                 Assert.Equal((long)reply["fileSize"], (long)file["fileSize"]);
             }
             finally
@@ -97,7 +98,7 @@ namespace pridarix.Tests
         [InlineData("PdfCombine {}", "No files to combine!")]
         public void BadRequestsAreRefused(string message, string error)
         {
-            Assert.Equal(error, Assert.ThrowsAny<Exception>(() => Send(message)).Message);
+            Assert.Equal(error, Assert.ThrowsAny<Exception>(() => Dispatch(message)).Message);
         }
 
         public static IEnumerable<object[]> BarcodeTypeNames =>
@@ -143,14 +144,6 @@ namespace pridarix.Tests
         public void FactoryFollowsTheRegistry(int driver, Type expected)
         {
             Assert.IsType(expected, WithDriver(driver, BarcodeReaderFactory.CreateInstance));
-        }
-
-        /// <summary>Runs a command through the dispatcher as the server does; its reply as JSON.</summary>
-        private static JObject Send(string message)
-        {
-            var args = new Received(message);
-            new ServiceDispatcher().OnCommandReceived(null, args);
-            return JObject.FromObject(args.CommandResult);
         }
 
         /// <summary>With BarcodeDriver set in the registry and read again; put back after.</summary>
@@ -210,14 +203,5 @@ namespace pridarix.Tests
             return name;
         }
 
-        private class Received : IMessageReceivedEventArgs, IMessage
-        {
-            public Received(string text) { Text = text; }
-            public string Text { get; }
-            public IMessage Message => this;
-            public IClient Client => null;
-            public ResponseBaseMessage CommandResult { get; set; }
-            public bool Handled { get; set; }
-        }
     }
 }

@@ -10,19 +10,7 @@ namespace pridarix.Tests
     /// </summary>
     public class BundleAndToastTests
     {
-        private static string ProgramFolder
-        {
-            get
-            {
-                // The tests run from a shadow copy; CodeBase is the build output folder.
-                var output = Path.GetDirectoryName(new System.Uri(typeof(BundleAndToastTests).Assembly.CodeBase).LocalPath);
-                var dir = new DirectoryInfo(output);
-                while (!File.Exists(Path.Combine(dir.FullName, "pridarix.sln")))
-                    dir = dir.Parent;
-                var config = Path.GetFileName(Path.GetDirectoryName(output));
-                return Path.Combine(dir.FullName, "004_pridarix", "bin", config, "net48");
-            }
-        }
+        private static string ProgramFolder => Path.Combine(TestSupport.Root, "004_pridarix", "bin", TestSupport.Configuration, "net48");
 
         private static (int ExitCode, string Output) Run(string folder, string arguments)
         {

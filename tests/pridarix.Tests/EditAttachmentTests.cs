@@ -14,6 +14,7 @@ using pridarix.Server;
 using pridarix.Server.WS.Services;
 using pridarix.Services;
 using Xunit;
+using static pridarix.Tests.TestSupport;
 
 namespace pridarix.Tests
 {
@@ -167,34 +168,6 @@ namespace pridarix.Tests
             foreach (var h in headers)
                 if (h.Value != null)
                     ctx.Response.Headers.Add(h.Key, h.Value);
-        }
-
-        internal static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        internal static void Send(ClientWebSocket ws, string text) =>
-            ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(text)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-
-        internal static string Receive(ClientWebSocket ws)
-        {
-            var buffer = new byte[8192];
-            using (var cts = new CancellationTokenSource(10000))
-            using (var text = new MemoryStream())
-            {
-                WebSocketReceiveResult r;
-                do
-                {
-                    r = ws.ReceiveAsync(new ArraySegment<byte>(buffer), cts.Token).Result;
-                    text.Write(buffer, 0, r.Count);
-                } while (!r.EndOfMessage);
-                return Encoding.UTF8.GetString(text.ToArray());
-            }
         }
 
         /// <summary>

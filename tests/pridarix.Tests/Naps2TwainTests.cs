@@ -21,6 +21,7 @@ using pridarix.Server.WS.Services.TwainScan.ntclscan;
 using pridarix.Server.WS.Services.WIA.Simulation;
 using pridarix.Setup;
 using Xunit;
+using static pridarix.Tests.TestSupport;
 
 namespace pridarix.Tests;
 
@@ -31,8 +32,6 @@ namespace pridarix.Tests;
 /// </summary>
 public class Naps2TwainTests : IDisposable
 {
-    private static readonly string TestFolder = Path.GetDirectoryName(new Uri(typeof(Naps2TwainTests).Assembly.CodeBase).LocalPath);
-    private static readonly string Root = FindRoot(TestFolder);
     private readonly Dictionary<string, object> _saved = new Dictionary<string, object>();
     private readonly string _config = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     private readonly string _oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
@@ -243,12 +242,9 @@ public class Naps2TwainTests : IDisposable
     /// <summary>A command as the server hands it to the dispatcher; a throw becomes the error reply.</summary>
     private static JObject Send(string command, string json, Version protocol = null)
     {
-        var args = new Received { Text = command + " " + json };
-        args.SessionData.ConnectedProtocolVersion = protocol;
         try
         {
-            new ServiceDispatcher().OnCommandReceived(null, args);
-            return JObject.FromObject(args.CommandResult);
+            return Dispatch(command + " " + json, protocol);
         }
         catch (Exception e)
         {
@@ -256,30 +252,9 @@ public class Naps2TwainTests : IDisposable
         }
     }
 
-    private static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "pridarix.sln")) ? dir : FindRoot(Path.GetDirectoryName(dir));
-
     /// <summary>A stand-in built in the tests' configuration (bin/<configuration>/net48).</summary>
     private static string Stub(string project, string exe) =>
-        Path.Combine(Root, "stubs", project, "bin", Path.GetFileName(Path.GetDirectoryName(TestFolder)), "net48", exe);
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    private class Received : IMessageReceivedEventArgs, IMessage, IClient
-    {
-        public string Text { get; set; }
-        public SessionData SessionData { get; } = new SessionData();
-        public IMessage Message => this;
-        public IClient Client => this;
-        public ResponseBaseMessage CommandResult { get; set; }
-        public bool Handled { get; set; }
-    }
+        Path.Combine(Root, "stubs", project, "bin", Configuration, "net48", exe);
 
     /// <summary>The DMS server stand-in on a free port with its own data folder.</summary>
     private sealed class DmsServer : IDisposable

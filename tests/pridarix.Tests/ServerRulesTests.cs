@@ -96,7 +96,7 @@ namespace pridarix.Tests
         {
             const string key = @"HKEY_CURRENT_USER\" + ClientSetupRegConfig.KeyPath;
             var before = Registry.GetValue(key, "ServerLinkAddress", null);
-            var port = ServerTests.FreePort();
+            var port = TestSupport.FreePort();
             using (var listener = new HttpListener())
             {
                 listener.Prefixes.Add($"http://127.0.0.1:{port}/");

@@ -27,10 +27,10 @@ namespace pridarix.Tests
         public ServerTests()
         {
             AssemblyHelper.EntryAssembly = typeof(Invoker).Assembly; // CSSettings' exeInfo reads it
-            var port = FreePort();
+            var port = TestSupport.FreePort();
             _server = new ServerInfo(port, new ServiceDispatcher().OnCommandReceived);
             _server.Start();
-            _client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), Timeout()).Wait();
+            _client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), CancellationToken.None).Wait();
         }
 
         public void Dispose()
@@ -39,28 +39,11 @@ namespace pridarix.Tests
             _server.Dispose();
         }
 
-        internal static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static CancellationToken Timeout() => new CancellationTokenSource(5000).Token;
-
-        private JObject Receive()
-        {
-            var buffer = new byte[65536];
-            var result = _client.ReceiveAsync(new ArraySegment<byte>(buffer), Timeout()).Result;
-            return JObject.Parse(Encoding.UTF8.GetString(buffer, 0, result.Count));
-        }
+        private JObject Receive() => JObject.Parse(TestSupport.Receive(_client));
 
         private JObject Send(string frame)
         {
-            var bytes = Encoding.UTF8.GetBytes(frame);
-            _client.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, Timeout()).Wait();
+            TestSupport.Send(_client, frame);
             return Receive();
         }
 

@@ -19,7 +19,7 @@ using Newtonsoft.Json.Linq;
 using pridarix.Server.WS.Services;
 using pridarix.Server.WS.Services.WIA;
 using Xunit;
-using static pridarix.Tests.EditAttachmentTests;
+using static pridarix.Tests.TestSupport;
 
 namespace pridarix.Tests
 {
