@@ -29,7 +29,7 @@ namespace pridarix.Security {
         }
 
         public X509Certificate2Collection Filter(Func<X509Certificate2, bool> predicate = null) {
-            var store = new X509Store(_options.Location);
+            var store = new X509Store(StoreName.My, _options.Location);
             try {
                 // OpenExistingOnly makes Open throw rather than create a missing store.
                 store.Open(OpenFlags.OpenExistingOnly);
