@@ -187,20 +187,28 @@ public class CertificateUpdateTests : IDisposable
     // Mono (openssl, then certmgr); Dispose takes it and its private key out again.
     private sealed class StoreCert : IDisposable
     {
-        public readonly X509Certificate2 Cert;
+        public X509Certificate2 Cert { get; private set; }
 
         public StoreCert(string dir, string keyUsage, bool withKey)
         {
-            var pem = Make(dir, keyUsage);
-            Cert = new X509Certificate2(pem);
-            if (withKey)
+            while (true)
             {
+                var pem = Make(dir, keyUsage);
+                Cert = new X509Certificate2(pem);
+                if (!withKey)
+                {
+                    Store(s => s.Add(Cert));
+                    return;
+                }
                 Run("openssl", $"pkcs12 -export -in {pem} -inkey {pem}.key -out {pem}.pfx -passout pass:x -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
                 Run("certmgr", $"-add -c -p x My {pem}.pfx");
-            }
-            else
-            {
-                Store(s => s.Add(Cert));
+                // Mono's store drops a private key whose exponent is shorter than the modulus (a
+                // few keys in a hundred): take that one out and make another.
+                bool hasKey = false;
+                Store(s => hasKey = s.Certificates.Find(X509FindType.FindByThumbprint, Cert.Thumbprint, false)[0].HasPrivateKey);
+                if (hasKey)
+                    return;
+                Dispose();
             }
         }
 
