@@ -135,7 +135,7 @@ public class CertificateUpdateTests : IDisposable
     // The program's WebSocket server with one connection to it, as the DMS page has.
     private sealed class Page : IDisposable
     {
-        private readonly ServerInfo _server = new ServerInfo(FreePort(), new ServiceDispatcher().OnCommandReceived);
+        private readonly ServerInfo _server = new ServerInfo(TestSupport.FreePort(), new ServiceDispatcher().OnCommandReceived);
         private readonly ClientWebSocket _ws = new ClientWebSocket();
 
         public Page()
@@ -146,16 +146,8 @@ public class CertificateUpdateTests : IDisposable
 
         public JObject Send(string frame)
         {
-            _ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(frame)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-            var buffer = new byte[65536];
-            int count = 0;
-            WebSocketReceiveResult result;
-            do
-            {
-                result = _ws.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), CancellationToken.None).Result;
-                count += result.Count;
-            } while (!result.EndOfMessage);
-            return JObject.Parse(Encoding.UTF8.GetString(buffer, 0, count));
+            TestSupport.Send(_ws, frame);
+            return JObject.Parse(TestSupport.Receive(_ws));
         }
 
         public void Dispose()
@@ -163,15 +155,6 @@ public class CertificateUpdateTests : IDisposable
             _ws.Dispose();
             _server.Dispose();
         }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private static void Run(string file, string arguments)
@@ -251,7 +234,7 @@ public class CertificateUpdateTests : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _oldUrl = Address.Instance.HelperServerUrl;
-        public readonly string Url = $"http://127.0.0.1:{FreePort()}/";
+        public readonly string Url = $"http://127.0.0.1:{TestSupport.FreePort()}/";
         public string[] Files;
 
         public Feed(params string[] files)
