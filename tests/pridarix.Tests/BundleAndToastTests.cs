@@ -10,8 +10,6 @@ namespace pridarix.Tests
     /// </summary>
     public class BundleAndToastTests
     {
-        private static string ProgramFolder => Path.Combine(TestSupport.Root, "004_pridarix", "bin", TestSupport.Configuration, "net48");
-
         private static (int ExitCode, string Output) Run(string folder, string arguments)
         {
             var start = new ProcessStartInfo("mono", "fdserver.exe " + arguments)
@@ -34,7 +32,7 @@ namespace pridarix.Tests
         [Fact]
         public void ToastActivationIsHandledAndTheProcessEnds()
         {
-            var result = Run(ProgramFolder, "-ToastActivated traytest");
+            var result = Run(TestSupport.ProgramFolder, "-ToastActivated traytest");
 
             Assert.Equal(0, result.ExitCode);
             Assert.Contains("ToastActivated: traytest / ZaldaTor.DMSOne.ClientSuite", result.Output);
@@ -43,12 +41,12 @@ namespace pridarix.Tests
         [Fact]
         public void BundledProgramLoadsItsLibrariesFromItsResources()
         {
-            var loader = File.ReadAllText(Path.Combine(ProgramFolder, "..", "..", "..", "src", "Costura", "AssemblyLoader.cs"));
+            var loader = File.ReadAllText(Path.Combine(TestSupport.ProgramFolder, "..", "..", "..", "src", "Costura", "AssemblyLoader.cs"));
             var folder = Path.Combine(Path.GetTempPath(), "pridarix-bundle-test");
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
             Directory.CreateDirectory(folder);
-            foreach (var file in Directory.GetFiles(ProgramFolder))
+            foreach (var file in Directory.GetFiles(TestSupport.ProgramFolder))
             {
                 var name = Path.GetFileName(file);
                 var embedded = loader.Contains($"\"costura.{name.ToLowerInvariant()}.compressed\"");

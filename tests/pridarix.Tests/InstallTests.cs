@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -86,6 +87,37 @@ namespace pridarix.Tests
             for (var i = 0; i < 100 && !File.Exists(script + ".out"); i++)
                 Thread.Sleep(100);
             Assert.Equal("start|a b\n", File.ReadAllText(script + ".out"));
+        }
+
+        [Theory]
+        [InlineData("uninstallandstop", false)]
+        [InlineData("reinstallandstop", true)]
+        public void AndStopVerbsAlsoEndARunningStart(string verb, bool installed)
+        {
+            var start = new ProcessStartInfo("mono", "fdserver.exe start")
+                { WorkingDirectory = TestSupport.ProgramFolder, UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables.Remove("DISPLAY");
+            using (var server = Process.Start(start))
+            {
+                string line, output = "";
+                while ((line = server.StandardOutput.ReadLine()) != null && !line.Contains("Listening on"))
+                    output += line + "\n";
+                Assert.True(line != null, output);
+                using (var pm = new pridarix.Server.ProcessManager())
+                    for (var i = 0; i < 100 && !pm.IsRunning(); i++)
+                        Thread.Sleep(100); // the detector takes its lock after the server listens
+                try
+                {
+                    Assert.True(Run(verb));
+                    Assert.True(server.WaitForExit(10000));
+                }
+                finally
+                {
+                    if (!server.HasExited)
+                        server.Kill();
+                }
+            }
+            Assert.Equal(installed, GetEntryValue() != null);
         }
 
         [Fact]
