@@ -92,6 +92,7 @@ namespace pridarix.Tests
 
         [Theory]
         [InlineData("WIABarcode {\"tempFileName\":\"missing-b1.png\"}", "File does not exist!")]
+        [InlineData("WIABarcode {\"tempFileName\":\"../x.png\"}", "Invalid file name!")]
         [InlineData("PdfCombine {\"tempFileNames\":[\"missing-b1.png\"]}", "File does not exist!")]
         [InlineData("PdfCombine {\"tempFileNames\":[\"../x.png\"]}", "Invalid file name!")]
         [InlineData("PdfCombine {\"tempFileNames\":[]}", "No files to combine!")]

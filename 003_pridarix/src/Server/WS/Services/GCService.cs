@@ -148,7 +148,7 @@ namespace pridarix.Server.WS.Services
             //  All not existing files are removed from list.
             if (Args.Files != null)  //  if not specified, 
             files = Args.Files
-                .Where(f => !f.Contains("..") && !f.Contains('/') && !f.Contains('\\'))
+                .Where(f => !f.Contains("..") && !f.Contains('/') && !f.Contains('\\') && !f.Contains(':'))
                 .Select(f => Path.Combine(tempDir, f))
                 .Where(f => File.Exists(f))
                 .ToArray();

@@ -52,7 +52,7 @@ namespace pridarix.Server.WS.Services.WIA
             if (string.IsNullOrEmpty(args.TempFileName)) 
                 throw new ArgumentNullException(nameof(args.TempFileName));
 
-            _fullPath = Path.Combine(ScannerServiceBase.GetTempDirectory(), args.TempFileName);
+            _fullPath = WIAGetFileService.ResolveTempFilePath(args.TempFileName);
             if (!File.Exists(_fullPath))
                 throw new Exception("File does not exist!");
 
