@@ -8,6 +8,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Belmeto.Configuration.Application;
 using Dms.Common.CSProtocol.WS.Driver;
 using pridarix.Common;
 using pridarix.Server;
@@ -66,6 +67,40 @@ namespace pridarix.Tests
                     System.IO.File.Delete(path);
                 }
             }
+        }
+
+        [Fact]
+        public void SecondDetectorReadsNoWorkFileBeforeItHoldsTheLock()
+        {
+            AssemblyHelper.EntryAssembly ??= typeof(Invoker).Assembly; // the Detector logs its version
+            using (LockInAnotherProcess("dmsone.pridarix.server.detector"))
+            using (var detector = new Detector())
+            {
+                Assert.Equal("Detector already running! G", Assert.Throws<CsException>(() => detector.HandleLoop()).Message);
+                Assert.Null(detector.FileList);
+            }
+        }
+
+        [Fact]
+        public void WatcherChangesWhileTheLoopScansTheList()
+        {
+            var list = new FileList();
+            var watcher = Task.Run(() =>
+            {
+                for (var i = 0; i < 1000; i++)
+                {
+                    list.Add(Path.Combine(Global.XOptions.DocWorkFolder, "none", i + ".docx"));
+                    if (i % 2 == 0)
+                        list.Remove(list.Find(Path.Combine(Global.XOptions.DocWorkFolder, "none", i + ".docx")));
+                }
+            });
+            while (!watcher.IsCompleted)
+            {
+                list.DetectUnlockedFiles();
+                Thread.Sleep(1);
+            }
+            watcher.Wait();
+            Assert.Equal(500, list.Count);
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -61,29 +60,16 @@ namespace pridarix.Tests
         public void MutexManagerSeesALockOfAnotherProcess()
         {
             var name = "pridarix.test." + Guid.NewGuid();
-            var path = Path.Combine(Path.GetTempPath(), name + ".lock");
-            var script = "import fcntl,sys; f=open(sys.argv[1],'a+'); fcntl.lockf(f,fcntl.LOCK_EX,1,0); " +
-                         "print('locked',flush=True); sys.stdin.read()";
-            var child = Process.Start(new ProcessStartInfo("python3", $"-c \"{script}\" \"{path}\"")
-            {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
-            });
             using (var mutex = new MutexManager(name))
             {
-                try
+                using (TestSupport.LockInAnotherProcess(name))
                 {
-                    Assert.Equal("locked", child.StandardOutput.ReadLine());
                     Assert.False(mutex.CanAcquire());
                     Assert.False(mutex.Aquire());
                 }
-                finally
-                {
-                    child.StandardInput.Close();
-                    child.WaitForExit(5000);
-                }
                 Assert.True(mutex.Aquire());
             }
-            File.Delete(path);
+            File.Delete(Path.Combine(Path.GetTempPath(), name + ".lock"));
         }
 
         [Theory]

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -57,6 +58,32 @@ namespace pridarix.Tests
                     text.Write(buffer, 0, r.Count);
                 } while (!r.EndOfMessage);
                 return Encoding.UTF8.GetString(text.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// Holds the MutexManager lock of that name in a python3 child process until disposed.
+        /// </summary>
+        internal static IDisposable LockInAnotherProcess(string name)
+        {
+            var script = "import fcntl,sys; f=open(sys.argv[1],'a+'); fcntl.lockf(f,fcntl.LOCK_EX,1,0); " +
+                         "print('locked',flush=True); sys.stdin.read()";
+            var child = Process.Start(new ProcessStartInfo("python3", $"-c \"{script}\" \"{Path.Combine(Path.GetTempPath(), name + ".lock")}\"")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+            });
+            var held = new ChildLock(child);
+            if (child.StandardOutput.ReadLine() != "locked")
+                held.Dispose();
+            return held;
+        }
+
+        private class ChildLock(Process child) : IDisposable
+        {
+            public void Dispose()
+            {
+                child.StandardInput.Close();
+                child.WaitForExit(5000);
             }
         }
 

@@ -92,10 +92,10 @@ namespace pridarix.Server {
 
         internal void HandleLoop() {
             using (var pm = new ProcessManager()) {
-                // Initialize runs before Aquire. If another detector is running, the watcher
-                // exists but never raises events.
-                Initialize();
+                // Aquire runs before Initialize. If another detector is running, it throws before
+                // any work file is read.
                 pm.Aquire();
+                Initialize();
                 try {
                     InternalHandleLoop(pm);
                 }

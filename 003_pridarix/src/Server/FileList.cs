@@ -8,9 +8,13 @@ namespace pridarix.Server
 {
   class FileList : List<FileItem>
   {
+    // The watcher threads change the list while the loop thread scans it.
+    private readonly object _sync = new object ();
+
     protected new void Add (FileItem item)
     {
-      base.Add (item);
+      lock (_sync)
+        base.Add (item);
     }
 
     internal void Add (string fileName)
@@ -22,19 +26,28 @@ namespace pridarix.Server
       Add (new FileItem (new Office.File (fileName)));
     }
 
+    internal new bool Remove (FileItem item)
+    {
+      lock (_sync)
+        return base.Remove (item);
+    }
+
     internal FileItem Find (string fileName)
     {
       var lower = fileName.ToLower ();
-      return Find (i => i.File.FileName.ToLower ().Equals (lower));
+      lock (_sync)
+        return Find (i => i.File.FileName.ToLower ().Equals (lower));
     }
     internal FileItem FindByLockFile (string fileName)
     {
       var lower = fileName.ToLower ();
-      return Find (i => i.File.LockFileName.ToLower ().Equals (lower));
+      lock (_sync)
+        return Find (i => i.File.LockFileName.ToLower ().Equals (lower));
     }
 
     public void DetectUnlockedFiles ()
     {
+      lock (_sync)
       foreach (var itm in this)
       {
         if (itm.CheckUnlockable ())
