@@ -50,6 +50,7 @@ public class CertificateUpdateTests : IDisposable
             Assert.Equal(thumbprint, (string)page.Send("SelectCertificate {\"autoselect\":true}")["thumbprint"]);
             Assert.Equal(JTokenType.Null, page.Send("SelectCertificate {\"autoselect\":true,\"validOnly\":true}")["certificate"].Type);
             Assert.Equal("Invalid flags usage!", (string)page.Send("SelectCertificate {\"flags\":256}")["errorMessage"]);
+            Assert.True((bool)page.Send("SelectCertificate {\"flags\":128}")["success"]); // digital signature
         }
     }
 

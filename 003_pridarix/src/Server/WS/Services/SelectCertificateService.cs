@@ -60,7 +60,7 @@ namespace pridarix.Server.WS.Services
         {
             // check flags
             int flags = Args.Flags ?? 64;
-            X509KeyUsageFlags keyUsageFlags = (X509KeyUsageFlags) (flags & 32895);
+            X509KeyUsageFlags keyUsageFlags = (X509KeyUsageFlags) (flags & 33023);
             if ((int) keyUsageFlags != flags)
             {
                 throw new Exception("Invalid flags usage!");
