@@ -86,7 +86,7 @@ namespace pridarix.Services
                     // Only servers below 1.1 have their response parsed. When the X-JSON header is
                     // empty, the downloaded file itself is parsed as JSON, so a server error there
                     // throws before anything is stored.
-                    if (version.CompareTo(new Version(1, 1, 0, 0)) < 0)
+                    if (version.CompareTo(new Version(1, 1)) < 0)
                     {
                         object response = client.ParseResponse();
                         if (response == null) {
@@ -122,9 +122,16 @@ namespace pridarix.Services
                     System.IO.File.Move(tmpFile.FileName, tmpFileName);
                     // The hash is computed before the login headers are changed, and it covers
                     // only the file body.
-                    CalcHash(client.ResponseHeaders, tmpFileName);
-                    FixLogin(client.ResponseHeaders, Szid, Uid);
-                    SaveHeader(tmpFileName, client.ResponseHeaders, Szid, Uid);
+                    try {
+                        CalcHash(client.ResponseHeaders, tmpFileName);
+                        FixLogin(client.ResponseHeaders, Szid, Uid);
+                        SaveHeader(tmpFileName, client.ResponseHeaders, Szid, Uid);
+                    }
+                    catch {
+                        // Else the .tmp name blocks every later download of this ref.
+                        System.IO.File.Delete(tmpFileName);
+                        throw;
+                    }
                     System.IO.File.Move(tmpFileName, filePath);
                     return filePath;
                 }

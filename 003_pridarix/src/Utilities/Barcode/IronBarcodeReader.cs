@@ -45,18 +45,20 @@ namespace pridarix.Utilities.Barcode
 					throw new Exception("IronBarCode.dll not deployed", e);
 				}
 
-				_exportedTypes = assembly.GetExportedTypes();
-				Type[] enumTypes = _exportedTypes.Where(t => t.IsEnum).ToArray();
+				Type[] exportedTypes = assembly.GetExportedTypes();
+				Type[] enumTypes = exportedTypes.Where(t => t.IsEnum).ToArray();
 
 				// First throws if a name is absent, so a library without these types fails here,
 				// at construction.
-				_barcodeReaderType = _exportedTypes.First(t => t.Name == "BarcodeReader");
-				_pagedBarcodeResultType = _exportedTypes.First(t => t.Name == "PagedBarcodeResult");
+				_barcodeReaderType = exportedTypes.First(t => t.Name == "BarcodeReader");
+				_pagedBarcodeResultType = exportedTypes.First(t => t.Name == "PagedBarcodeResult");
 				_barcodeEncodingEnumType = enumTypes.First(t => t.Name == "BarcodeEncoding");
 				_barcodeRotationCorrectionEnumType = enumTypes.First(t => t.Name == "BarcodeRotationCorrection");
 				_barcodeImageCorrectionEnumType = enumTypes.First(t => t.Name == "BarcodeImageCorrection");
 				_barcodeTypeProperty = _pagedBarcodeResultType.GetProperty("BarcodeType", BindingFlags.Public | BindingFlags.Instance);
 				_barcodeValueProperty = _pagedBarcodeResultType.GetProperty("Value", BindingFlags.Public | BindingFlags.Instance);
+				// Set last: a lookup that threw leaves it null, so the next construction tries again.
+				_exportedTypes = exportedTypes;
 			}
 		}
 

@@ -374,7 +374,7 @@ namespace pridarix.Server.WS.Services.TwainScan.ntclscan
 					long length = postHeaderBytes.Length + fileStream.Length + boundaryBytes.Length;
 					webrequest.ContentLength = length;
 
-					System.IO.Stream requestStream = webrequest.GetRequestStream();
+					using System.IO.Stream requestStream = webrequest.GetRequestStream();
 					step = "uf.sendheader";
 					// Write out our post header
 					requestStream.Write(postHeaderBytes, 0, postHeaderBytes.Length);
