@@ -70,9 +70,10 @@ namespace Dms.Common.Office.Excel.Helper
         {
             var row = SheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex == rowIndex);
 
-            // A missing row is appended at the end of SheetData.
+            // A missing row is inserted before the first row below it (appended when none is), so
+            // the rows stay in ascending order.
             if (row == null)
-                SheetData.Append(row = new Row {RowIndex = rowIndex});
+                SheetData.InsertBefore(row = new Row {RowIndex = rowIndex}, SheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex > rowIndex));
 
             return row;
         }

@@ -111,13 +111,15 @@ namespace pridarix.Tests
         public void CellRefRejects(string cell) => Assert.ThrowsAny<Exception>(() => CellRef.Parse(cell));
 
         [Fact]
-        public void SetCellKeepsColumnOrder()
+        public void SetCellKeepsColumnAndRowOrder()
         {
             using (var exporter = new ExcelPropExporter("s"))
             {
-                foreach (var address in new[] { "C1", "A1", "B1", "A1" })
+                foreach (var address in new[] { "C1", "A1", "B1", "A1", "A3", "A2" })
                     exporter.SheetHelper.SetCell(CellRef.Parse(address), address);
-                Assert.Equal(new[] { "A1", "B1", "C1" }, exporter.SheetHelper.GetRow(1).Elements<Cell>().Select(c => c.CellReference.Value));
+                var row = exporter.SheetHelper.GetRow(1);
+                Assert.Equal(new[] { "A1", "B1", "C1" }, row.Elements<Cell>().Select(c => c.CellReference.Value));
+                Assert.Equal(new uint[] { 1, 2, 3 }, row.Parent.Elements<Row>().Select(r => r.RowIndex.Value));
             }
         }
     }
