@@ -67,8 +67,8 @@ namespace Belmeto
         #endregion
 
         /// <summary>
-        /// An absent entry is appended at the end. A present one keeps its index and is written
-        /// back to the same slot.
+        /// An absent entry is appended at the end. A present one keeps its index, and the given
+        /// entry replaces it in that slot.
         /// </summary>
         public static void ReAdd<T>(this IList<T> target, T entry)
         {
@@ -80,7 +80,7 @@ namespace Belmeto
             }
             else
             {
-                target[index] = target[index];
+                target[index] = entry;
             }
         }
 

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using Belmeto;
 using Belmeto.CommandLine;
 using Xunit;
 
@@ -5,6 +8,17 @@ namespace pridarix.Tests
 {
     public class CommandLineTests
     {
+        [Fact]
+        public void ReAddStoresTheEqualEntryInItsSlot()
+        {
+            var entry = new Version(1, 0);
+            var list = new List<Version> { new Version(1, 0), new Version(2, 0) };
+            list.ReAdd(entry);
+            list.ReAdd(new Version(3, 0));
+            Assert.Same(entry, list[0]);
+            Assert.Equal(new[] { entry, new Version(2, 0), new Version(3, 0) }, list);
+        }
+
         [Theory]
         [InlineData("\"/a b/x.exe\"  start \"say \\\"hi\\\"\"", new[] { "/a b/x.exe", "start", "say \"hi\"" })]
         [InlineData("x.exe\tstart  \"\" a\"b c\"", new[] { "x.exe", "start", "", "ab c" })]
