@@ -30,14 +30,13 @@ namespace Belmeto.Toast.Notification
             // Set before handling, so the wait in HandleToastActivatedByHiddenApplication knows a
             // click arrived and waits for it to finish without a timeout.
             _activationHandleStarted = true;
-            _activeCount++;
+            System.Threading.Interlocked.Increment(ref _activeCount);
             try {
                 HandleActivated(arguments, userInput, appUserModelId);
             } finally {
                 // Runs even if HandleActivated throws. The hidden application closes only when no
                 // activation is still running.
-                _activeCount--;
-                if (_activeCount == 0)
+                if (System.Threading.Interlocked.Decrement(ref _activeCount) == 0)
                     ExitHiddenApplication();
             }
         }

@@ -1,3 +1,4 @@
+using Belmeto.Configuration.Application;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.WindowsAPICodePack.Shell;
 using System;
@@ -72,7 +73,7 @@ namespace Belmeto.Toast.Notification
             {
                 // Runs only when no file exists, so an existing shortcut is never rewritten with a
                 // new AUMID or GUID.
-                ShortcutManager.RegisterAppForNotifications(toastShortcutFilePath, Assembly.GetExecutingAssembly().Location, null, ApplicationUserModelId, Guid);
+                ShortcutManager.RegisterAppForNotifications(toastShortcutFilePath, AssemblyHelper.EntryAssembly.Location, null, ApplicationUserModelId, Guid);
             }
         }
     }

@@ -32,10 +32,13 @@ namespace pridarix.Tests
         [Fact]
         public void ToastActivationIsHandledAndTheProcessEnds()
         {
+            var shortcut = Path.Combine(TestSupport.ProgramFolder, "DMS One (Client Suite).lnk"); // Programs is "" here
+            File.Delete(shortcut);
             var result = Run(TestSupport.ProgramFolder, "-ToastActivated traytest");
 
             Assert.Equal(0, result.ExitCode);
             Assert.Contains("ToastActivated: traytest / ZaldaTor.DMSOne.ClientSuite", result.Output);
+            Assert.Contains("TargetPath=" + Path.Combine(TestSupport.ProgramFolder, "fdserver.exe"), File.ReadAllLines(shortcut));
         }
 
         [Fact]
