@@ -89,9 +89,10 @@ namespace pridarix.Tests
             {
                 for (var i = 0; i < 1000; i++)
                 {
-                    list.Add(Path.Combine(Global.XOptions.DocWorkFolder, "none", i + ".docx"));
+                    var name = Path.Combine(Global.XOptions.DocWorkFolder, "none", i + ".docx"); // Office's opening fails
+                    list.Add(name);
                     if (i % 2 == 0)
-                        list.Remove(list.Find(Path.Combine(Global.XOptions.DocWorkFolder, "none", i + ".docx")));
+                        list.Remove(list.Find(name));
                 }
             });
             while (!watcher.IsCompleted)

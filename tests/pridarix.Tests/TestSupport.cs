@@ -72,10 +72,9 @@ namespace pridarix.Tests
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
             });
-            var held = new ChildLock(child);
             if (child.StandardOutput.ReadLine() != "locked")
-                held.Dispose();
-            return held;
+                throw new InvalidOperationException("The child process did not take the lock " + name);
+            return new ChildLock(child);
         }
 
         private class ChildLock(Process child) : IDisposable
