@@ -27,7 +27,6 @@ namespace Dms.Common.Office.Excel.Helper
             _doc = SpreadsheetDocument.Create(_tmpFile.FileName, SpreadsheetDocumentType.Workbook);
             _workbookPart = _doc.AddWorkbookPart();
 
-            // 3. <sheets> ekle
             var workbook = new Workbook();
             // The worksheet part must exist before the Sheet, because Sheet.Id is the relationship
             // id of this part.
@@ -44,14 +43,10 @@ namespace Dms.Common.Office.Excel.Helper
             workbook.AppendChild(sheets);
             _workbookPart.Workbook = workbook;
 
-            // 4. Stylesheet ekleyin
-            var workbookStylesPart = _workbookPart.AddNewPart<WorkbookStylesPart>();
-            CreateStyles(workbookStylesPart);
+            CreateStyles(_workbookPart.AddNewPart<WorkbookStylesPart>());
 
-            // 5. Worksheet oluþtur
             var sheetData = new SheetData();
-            var worksheet = new Worksheet(sheetData);
-            _worksheetPart.Worksheet = worksheet;
+            _worksheetPart.Worksheet = new Worksheet(sheetData);
 
             InitColumns();
 
@@ -60,20 +55,19 @@ namespace Dms.Common.Office.Excel.Helper
             SheetHelper = new SheetHelper(_helper, sheetData);
         }
 
-        private void CreateStyles(WorkbookStylesPart workbookStylesPart1)
+        private void CreateStyles(WorkbookStylesPart workbookStylesPart)
         {
             // Fills 0 (None) and 1 (Gray125) fill the two leading slots that spreadsheet
             // applications reserve, so the coloured fills start at index 2. Cell format 0 is the
             // default. Formats 1, 2 and 3 use fills 4, 5 and 6, so a cell's StyleIndex of 1-3
             // selects those colours.
-            Stylesheet stylesheet1 = new Stylesheet(new OpenXmlElement[] {
+            workbookStylesPart.Stylesheet = new Stylesheet(new OpenXmlElement[] {
                 new Fonts(new Font()),
                 new Fills(new Fill() { PatternFill = new PatternFill() { PatternType = PatternValues.None } }, new Fill() { PatternFill = new PatternFill() { PatternType = PatternValues.Gray125 } }, new Fill(new PatternFill(new ForegroundColor() { Rgb = new HexBinaryValue() { Value = "FFC6EFCE" } }) { PatternType = PatternValues.Solid }), new Fill(new PatternFill(new ForegroundColor() { Rgb = new HexBinaryValue() { Value = "FFFFC7CE" } }) { PatternType = PatternValues.Solid }), new Fill(new PatternFill(new ForegroundColor() { Rgb = new HexBinaryValue() { Value = "FFFFEB9C" } }) { PatternType = PatternValues.Solid }), new Fill(new PatternFill(new ForegroundColor() { Rgb = new HexBinaryValue() { Value = "FFFFF2FC" } }) { PatternType = PatternValues.Solid }), new Fill(new PatternFill(new ForegroundColor() { Rgb = new HexBinaryValue() { Value = "ffe5ffec" } }) { PatternType = PatternValues.Solid })),
                 new Borders(new Border()),
                 new CellStyleFormats(new CellFormat()),
                 new CellFormats(new CellFormat(), new CellFormat(){FillId = 4}, new CellFormat(){FillId = 5 }, new CellFormat(){FillId = 6 })
             });
-            workbookStylesPart1.Stylesheet = stylesheet1;
         }
 
         private void InitColumns()
@@ -88,7 +82,7 @@ namespace Dms.Common.Office.Excel.Helper
                 _worksheetPart.Worksheet.InsertAt(columns, 0);
             }
 
-            var column1 = new Column()
+            var columnA = new Column()
             {
                 Min = 1,
                 Max = 1,
@@ -96,10 +90,10 @@ namespace Dms.Common.Office.Excel.Helper
                 CustomWidth = true
             };
 
-            columns.AppendChild(column1);
+            columns.AppendChild(columnA);
 
             // Column A is 40 wide and C through E are 60 wide. Column B keeps the default width.
-            var column2 = new Column()
+            var columnsCToE = new Column()
             {
                 Min = 3,
                 Max = 5,
@@ -107,7 +101,7 @@ namespace Dms.Common.Office.Excel.Helper
                 CustomWidth = true
             };
 
-            columns.AppendChild(column2);
+            columns.AppendChild(columnsCToE);
         }
 
         /// <summary>

@@ -53,14 +53,12 @@ namespace Dms.Common.Office.Excel.Helper
                     break;
                 }
 
-                var newCell = new Cell
-                              {
-                                  CellReference = cellReference.Address
-                              };
+                cell = new Cell
+                       {
+                           CellReference = cellReference.Address
+                       };
 
-                cell = newCell;
-
-                row.InsertBefore(newCell, refCell);
+                row.InsertBefore(cell, refCell);
             }
 
             return cell;
