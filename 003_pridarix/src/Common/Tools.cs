@@ -35,7 +35,7 @@ namespace pridarix.Common
         /// <summary>
         /// Virtual path...
         /// </summary>
-        internal static string FFN(string fileName)
+        internal static string FriendlyFileName(string fileName)
         {
             // Case-insensitive prefix check, and DocWorkFolder is tested first. With DocWorkFolder
             // "C:\Work", "C:\Work\a.doc" becomes "~\a.doc". Null is returned as null.
@@ -78,7 +78,7 @@ namespace pridarix.Common
                 {
                     if (isNew)
                     {
-                        Log.Debug(String.Format("File {0} cannot be open exclusively! {1}", FFN(fileName), lastError.Message));
+                        Log.Debug(String.Format("File {0} cannot be open exclusively! {1}", FriendlyFileName(fileName), lastError.Message));
                         isNew = false;
                     }
                     else Log.Debug(lastError.Message);
@@ -86,12 +86,12 @@ namespace pridarix.Common
                     // The exception is thrown on the 301st failed attempt, with the last error as
                     // its inner exception.
                     if (counter-- <= 0)
-                        throw new Exception(String.Format("File {0} cannot be open exclusively!", FFN(fileName)), lastError);
+                        throw new Exception(String.Format("File {0} cannot be open exclusively!", FriendlyFileName(fileName)), lastError);
                     System.Threading.Thread.Sleep(100);
                 }
             } while (isLocked);
             // Logged only when at least one attempt failed.
-            if (!isNew) Log.Info(String.Format("File {0} could not be opened exclusively for {1} via {2}", FFN(fileName), sw.Elapsed, lastError.Message));
+            if (!isNew) Log.Info(String.Format("File {0} could not be opened exclusively for {1} via {2}", FriendlyFileName(fileName), sw.Elapsed, lastError.Message));
         }
         static readonly ILog Log = LogManager.GetLogger("Tools");
         public static Version GetDllVersion()

@@ -162,7 +162,7 @@ namespace pridarix.Server {
         /// </summary>
         void w_Deleted(object sender, FileSystemEventArgs e) {
             try {
-                Msg($"{e.ChangeType} ({Tools.FFN(e.FullPath)})");
+                Msg($"{e.ChangeType} ({Tools.FriendlyFileName(e.FullPath)})");
                 Analyzer.OnFileDeleted(FileList, e.FullPath);
             }
             catch (Exception ex) {
@@ -171,7 +171,7 @@ namespace pridarix.Server {
         }
         void w_Created(object sender, FileSystemEventArgs e) {
             try {
-                Msg($"{e.ChangeType} ({Tools.FFN(e.FullPath)})");
+                Msg($"{e.ChangeType} ({Tools.FriendlyFileName(e.FullPath)})");
                 Analyzer.OnFileCreated(FileList, e.FullPath);
             }
             catch (Exception ex) {
@@ -180,7 +180,7 @@ namespace pridarix.Server {
         }
         void w_Renamed(object sender, RenamedEventArgs e) {
             try {
-                Msg($"Renamed: {Tools.FFN(e.OldFullPath)} to {Tools.FFN(e.FullPath)}");
+                Msg($"Renamed: {Tools.FriendlyFileName(e.OldFullPath)} to {Tools.FriendlyFileName(e.FullPath)}");
                 Analyzer.OnFileRenamed(FileList, e.OldFullPath, e.FullPath);
             }
             catch (Exception ex) {

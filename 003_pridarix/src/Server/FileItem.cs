@@ -38,11 +38,11 @@ namespace pridarix.Server
     {
       if (File.IsUnlockable ())
       {
-        Log.Info (Tools.FFN (File.FileName) + " is unlockable. Remove...");
+        Log.Info (Tools.FriendlyFileName (File.FileName) + " is unlockable. Remove...");
         if (File.DeleteThroughUnlockable ())
         {
           new NToastBuilder (NToastLogo.Important
-            , string.Format ("Office not detected for {0}\r\nFile removed.", Tools.FFN (File.FileName))).Show ();
+            , string.Format ("Office not detected for {0}\r\nFile removed.", Tools.FriendlyFileName (File.FileName))).Show ();
           return true;
         }
       }

@@ -19,9 +19,9 @@ namespace pridarix.Server
 
     internal void Add (string fileName)
     {
-      var ficheck = Find (fileName);
-      if (ficheck != null)
-        throw new DevException (string.Format ("Filename {0} already in the list", Tools.FFN (fileName)));
+      var existing = Find (fileName);
+      if (existing != null)
+        throw new DevException (string.Format ("Filename {0} already in the list", Tools.FriendlyFileName (fileName)));
 
       Add (new FileItem (new Office.File (fileName)));
     }
@@ -48,11 +48,11 @@ namespace pridarix.Server
     public void DetectUnlockedFiles ()
     {
       lock (_sync)
-      foreach (var itm in this)
+      foreach (var item in this)
       {
-        if (itm.CheckUnlockable ())
+        if (item.CheckUnlockable ())
         {
-          Remove (itm);
+          Remove (item);
           DetectUnlockedFiles ();
           break;
         }

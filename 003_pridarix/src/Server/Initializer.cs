@@ -5,8 +5,6 @@ using pridarix;
 
 using log4net;
 
-using TQEx = System.Threading.Tasks;
-
 
 namespace pridarix.Server
 {

@@ -9,7 +9,7 @@ using log4net;
 
 using Belmeto.Toast.Notification;
 
-using RWSex = pridarix.Server.WS.Push;
+using pridarix.Server.WS.Push;
 
 using Dms.Common.CSProtocol.WS.Driver;
 
@@ -50,12 +50,12 @@ namespace pridarix.Server
         Log.Info ("Put back... " + url + " due hash: " + endhash + " original: " + hash);
 
         var request = WebRequest.Create (url);
-        var oa = new[] { "PRIDARIX-ref", "PRIDARIX-name", "PRIDARIX-document", "PRIDARIX-uid", "PRIDARIX-szid" };
+        var headerNames = new[] { "PRIDARIX-ref", "PRIDARIX-name", "PRIDARIX-document", "PRIDARIX-uid", "PRIDARIX-szid" };
         using (WebClient client = new WebClient ())
         {
           client.UseDefaultCredentials = true;
-          foreach (var otem in oa)
-            client.Headers[otem] = metaData[otem];
+          foreach (var headerName in headerNames)
+            client.Headers[headerName] = metaData[headerName];
 
           var answer = client.UploadFile (url, tempFile);
 
@@ -78,11 +78,11 @@ namespace pridarix.Server
         successToast.Show();
       }
       else
-        Log.Info (string.Format("{0} is unmodified!", Tools.FFN(tempFile)));
+        Log.Info (string.Format("{0} is unmodified!", Tools.FriendlyFileName(tempFile)));
 
       File.Delete (tempFile);
 
-      var msg = new RWSex.PushGridRefresh (refreshTarget);
+      var msg = new PushGridRefresh (refreshTarget);
       ServerInfo.Instance?.PushToClients (msg);
     }
   }

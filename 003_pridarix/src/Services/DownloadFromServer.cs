@@ -52,7 +52,7 @@ namespace pridarix.Services
 
                     string errorMessage = responseHeaders["pridarix-errormessage"];
                     string fileName = responseHeaders["pridarix-name"];
-                    string serverIRatId = responseHeaders["pridarix-ref"];
+                    string serverRefId = responseHeaders["pridarix-ref"];
 
                     if (!string.IsNullOrEmpty(errorMessage))
                     {
@@ -80,7 +80,7 @@ namespace pridarix.Services
                     if (string.IsNullOrEmpty(fileName))
                         throw new CsException("Name header not found or empty!");
 
-                    if (string.IsNullOrEmpty(serverIRatId))
+                    if (string.IsNullOrEmpty(serverRefId))
                         throw new CsException("Ref header not found or empty!");
 
                     // Only servers below 1.1 have their response parsed. When the X-JSON header is
@@ -109,7 +109,7 @@ namespace pridarix.Services
                     // For example, ref "1234" and name "a.docx" give "1234.docx". Any value with a
                     // directory part is rejected, so the file cannot land outside the document
                     // folder.
-                    string docName = Path.ChangeExtension(serverIRatId, fileExt);
+                    string docName = Path.ChangeExtension(serverRefId, fileExt);
                     if (string.IsNullOrEmpty(docName) || docName == "." || docName == ".." || Path.GetFileName(docName) != docName)
                         throw new CsException("Invalid Ref header!");
 

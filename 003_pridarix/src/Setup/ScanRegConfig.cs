@@ -138,15 +138,15 @@ namespace pridarix.Setup
         /// <summary>
         /// This value stays in effect until ReadConfig assigns one.
         /// </summary>
-        private int _bw = 80;
+        private int _bwThreshold = 80;
 
         [Category("Barcode")]
         [JsonProperty("bwThreshold")]
         [Config("BWThreshold", RegistryValueKind.DWord)]
         public int BWThreshold
         {
-            get { return _bw; }
-            set { if (_bw != value) { _bw = value; OnPropertyChanged("BWThreshold"); } }
+            get { return _bwThreshold; }
+            set { if (_bwThreshold != value) { _bwThreshold = value; OnPropertyChanged("BWThreshold"); } }
         }
 
         private string _lastBaseUri;
@@ -183,20 +183,20 @@ namespace pridarix.Setup
 
         public int OpenRegistryEditor()
         {
-            RegTools.OpenRegistryEditor(@"Software\ValbeNo\PRIDARIX", RegistryHive.CurrentUser, pi =>
+            RegTools.OpenRegistryEditor(@"Software\ValbeNo\PRIDARIX", RegistryHive.CurrentUser, process =>
             {
-                var s = DateTime.Now;
+                var started = DateTime.Now;
 
                 Log.Debug("Wait for exit");
                 // Blocks inside the callback until the editor process ends, so the elapsed time
                 // covers the whole edit session.
-                pi.WaitForExit();
+                process.WaitForExit();
                 Log.Debug("Exit completed");
 
 
                 // Edit sessions of five seconds or less skip the reload. For example, an editor
                 // closed after 4 seconds leaves the in-memory values as they were.
-                if (DateTime.Now - s > TimeSpan.FromSeconds(5))
+                if (DateTime.Now - started > TimeSpan.FromSeconds(5))
                 {
                     ReadConfig();
                 }
@@ -256,11 +256,11 @@ namespace pridarix.Setup
         {
             // The name must match exactly, case-sensitive, and must be a ConfigAttribute property.
             // "Slots" or an unknown name throws.
-            var c = ConfigProps.FirstOrDefault(pi => pi.Name.Equals(propertyName));
+            var configProperty = ConfigProps.FirstOrDefault(pi => pi.Name.Equals(propertyName));
 
-            if (c == null) throw new ArgumentException("Invalid save property: " + propertyName);
+            if (configProperty == null) throw new ArgumentException("Invalid save property: " + propertyName);
 
-            ConfigAttribute.WriteRegistryFromPropertyValue(c, this, false);
+            ConfigAttribute.WriteRegistryFromPropertyValue(configProperty, this, false);
         }
     }
 }

@@ -79,18 +79,18 @@ namespace pridarix.Utilities.Barcode
         /// Builds SVG path data from the points. For example, (1,2),(3,4) gives "M 1,2 3,4". Three
         /// or more points are closed with " Z", and fewer than two return null.
         /// </summary>
-        public string SvgPathData(ResultPoint[] readerResultResultPoints)
+        public string SvgPathData(ResultPoint[] points)
         {
-			if (readerResultResultPoints.Length < 2)
+			if (points.Length < 2)
 				return null;
 
 			var data = new StringBuilder();
 			data.Append('M');
-			foreach (var p in readerResultResultPoints)
+			foreach (var p in points)
 			{
 				data.Append($" {p.X},{p.Y}");
 			}
-			if (readerResultResultPoints.Length > 2)
+			if (points.Length > 2)
 				data.Append(" Z");
 
 			return data.ToString();

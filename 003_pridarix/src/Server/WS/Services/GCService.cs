@@ -156,14 +156,14 @@ namespace pridarix.Server.WS.Services
                 files = Directory.GetFiles(tempDir, "*", SearchOption.TopDirectoryOnly);
 
             // List of deleted files is sorted by WriteTime property, last files are first.
-            List<FileItem> files2 = files
+            List<FileItem> fileItems = files
                 .Select(file => new FileItem(file))
                 .OrderByDescending(f => f.WriteTime)
                 .ToList();
 
             // delete files older than age
             // check each filename
-            foreach (FileItem fileItem in files2)
+            foreach (FileItem fileItem in fileItems)
             {
                 if (_now - fileItem.WriteTime > Args.Age)
                     fileItem.Delete(Args.DryRun);
@@ -193,11 +193,11 @@ namespace pridarix.Server.WS.Services
             //      if Verbose is false, return list of first 100 files with error of unsuccessfully deleted
             if (Args.Verbose)
             {
-                response.Files = files2.Take(1000).ToList();
+                response.Files = fileItems.Take(1000).ToList();
             }
             else
             {
-                response.Files = files2.Where(f => !f.Success).Take(100).ToList();
+                response.Files = fileItems.Where(f => !f.Success).Take(100).ToList();
                 if (response.Files.Count == 0)
                     response.Files = null;
             }

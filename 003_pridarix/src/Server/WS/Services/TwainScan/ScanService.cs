@@ -394,9 +394,9 @@ namespace pridarix.Server.WS.Services.TwainScan.ntclscan
 				System.IO.Stream responseStream;
 				try
 				{
-					System.Net.WebResponse responce = webrequest.GetResponse();
+					System.Net.WebResponse response = webrequest.GetResponse();
 
-					responseStream = responce.GetResponseStream();
+					responseStream = response.GetResponseStream();
 				}
 				catch (System.Net.WebException ex)
 				{

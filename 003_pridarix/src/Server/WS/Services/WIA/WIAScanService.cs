@@ -191,10 +191,10 @@ namespace pridarix.Server.WS.Services.WIA
                     string savedFile = args.FileName;
                     Log.Debug("Scan saved to " + savedFile);
 
-                    ScannedItem scanned_item = new ScannedItem(savedFile);
+                    ScannedItem scannedItem = new ScannedItem(savedFile);
                     // Pages are added in the order they are saved. A later failure keeps the pages
                     // already added.
-                    resultItems.Add(scanned_item);
+                    resultItems.Add(scannedItem);
                 };
 
                 scanner.Transfer(/*no progress*/);
