@@ -8,7 +8,7 @@ namespace pridarix.Common
 		public static bool IsDll { get; set; }
 
 		/// <summary>
-		/// Class cacotr...
+		/// Static constructor...
 		/// </summary>
 		static DebugWriter()
 		{

@@ -16,7 +16,7 @@ namespace pridarix.Common
         internal static void Write(string fileName, MetaDataList items)
         {
             string data = Create(items);
-            NtfsAlternateStream.WriteAllText(fileName + StreamName, data, (Encoding)null);
+            NtfsAlternateStream.WriteAllText(fileName + StreamName, data, null);
         }
 
         internal static MetaDataList Read(string fileName)
@@ -25,14 +25,12 @@ namespace pridarix.Common
             // Splits on Environment.NewLine to match the AppendLine in Create. Empty lines are
             // dropped.
             string[] lines = content.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-            MetaDataList items = MetaDataList.Create(lines);
-            return items;
+            return MetaDataList.Create(lines);
         }
 
         internal static string ReadRaw(string fileName)
         {
-            string content = NtfsAlternateStream.ReadAllText(fileName + StreamName, Encoding.UTF8);
-            return content;
+            return NtfsAlternateStream.ReadAllText(fileName + StreamName, Encoding.UTF8);
         }
 
         internal static bool Exist(string fileName)

@@ -4,6 +4,6 @@ class Process {
     internal static void Start(string docFileName) {
         // The file name is shell-executed so its associated application opens it; the process is
         // not awaited.
-        var _ = System.Diagnostics.Process.Start(docFileName);
+        System.Diagnostics.Process.Start(docFileName);
     }
 }

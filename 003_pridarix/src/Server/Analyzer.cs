@@ -21,20 +21,17 @@ namespace pridarix.Server
 
         internal static void OnFileCreated(FileList fileList, string fileName)
         {
-            Analyzer analyzer = new Analyzer(fileName);
-            analyzer.FileCreated(fileList);
+            new Analyzer(fileName).FileCreated(fileList);
         }
 
         internal static void OnFileDeleted(FileList fileList, string fileName)
         {
-            Analyzer analyzer = new Analyzer(fileName);
-            analyzer.FileDeleted(fileList);
+            new Analyzer(fileName).FileDeleted(fileList);
         }
 
         internal static void OnFileRenamed(FileList fileList, string oldFileName, string newFileName)
         {
-            Analyzer analyzer = new Analyzer(newFileName);
-            analyzer.FileRenamed(fileList, oldFileName);
+            new Analyzer(newFileName).FileRenamed(fileList, oldFileName);
         }
 
 
@@ -106,7 +103,6 @@ namespace pridarix.Server
             else if (oldIsOffice)
             {
                 Log.Info("Rename office to non office");
-                FileItem fileItem = fileList.Find(oldFileName);
             }
             else if (newIsOffice)
             {

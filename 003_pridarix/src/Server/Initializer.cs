@@ -23,13 +23,7 @@ namespace pridarix.Server
     {
       FileList = fileList;
 
-      try
-      {
-        ReadExistingFiles ();
-      }
-      finally
-      {
-      }
+      ReadExistingFiles ();
     }
 
     

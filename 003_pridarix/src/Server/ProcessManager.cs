@@ -91,7 +91,7 @@ namespace pridarix.Server
                 try {
                     if (!DetectorMutex.CanAcquire() || !GlobalDetectorMutex.CanAcquire()) {
                         Global.CancellationTokenSource.Cancel();
-                        // This is required to rear down the service.
+                        // This is required to tear down the service.
                         Log.Debug("Wait for closing of instances...");
                         // Polls every 100 ms. Either detector mutex still held means an instance
                         // is still shutting down.

@@ -36,20 +36,17 @@ namespace pridarix.Server
       if (string.IsNullOrEmpty (hash))
         throw new DevException ("No hash information found!");
 
-      var endhash = Tools.ComputeHash (tempFile).ToLowerInvariant(); ;
+      var endhash = Tools.ComputeHash (tempFile).ToLowerInvariant();
       hash = hash.ToLowerInvariant ();
 
       var refreshTarget = metaData["PRIDARIX-gridname"];
 
-      if (hash != endhash) // ha nem ugyanaz hát feltöltjük
+      if (hash != endhash) // changed: upload it
       {
-        string url;
-
-        url = metaData["PRIDARIX-putbackurl"];
+        string url = metaData["PRIDARIX-putbackurl"];
 
         Log.Info ("Put back... " + url + " due hash: " + endhash + " original: " + hash);
 
-        var request = WebRequest.Create (url);
         var headerNames = new[] { "PRIDARIX-ref", "PRIDARIX-name", "PRIDARIX-document", "PRIDARIX-uid", "PRIDARIX-szid" };
         using (WebClient client = new WebClient ())
         {

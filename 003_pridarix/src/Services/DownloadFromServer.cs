@@ -35,7 +35,6 @@ namespace pridarix.Services
         {
             using (K2JsonWebClient client = new K2JsonWebClient())
             {
-                UriBuilder builder = new UriBuilder(url);
                 using (TempFile tmpFile = new TempFile())
                 {
                     Log.Debug("DownloadFile " + url + "...");

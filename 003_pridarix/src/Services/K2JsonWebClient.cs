@@ -46,8 +46,7 @@ namespace pridarix.Services
                 return null;
 
             try {
-                object response = StdResponse<object>.Deserialize(jsonData);
-                return response;
+                return StdResponse<object>.Deserialize(jsonData);
             } catch (ServerException) {
                 throw;
             } catch (JsonException) {

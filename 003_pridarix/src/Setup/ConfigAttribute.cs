@@ -83,8 +83,7 @@ namespace pridarix.Setup
 			// A bool is written as the DWORD value 1 or 0.
 			if (value is bool)
 			{
-				var boolValue = (bool)value;
-				value = boolValue ? 1 : 0;
+				value = (bool)value ? 1 : 0;
 			}
 			ConfigAttribute configAttribute = configAttributes.First();
 			if (onlyWhenNotExist)

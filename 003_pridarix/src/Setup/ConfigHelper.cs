@@ -43,28 +43,25 @@ namespace pridarix.Setup
 
         public static object GetValue(string key, object defaultValue = null)
         {
+            try
             {
-                try
+                // The key is opened read-only with query rights. If the key is absent, or the
+                // read throws (the error is logged), the caller's default is returned.
+                using (
+                    RegistryKey subKey = Registry.CurrentUser
+                                                 .OpenSubKey(ConfigRoot,
+                                                             RegistryKeyPermissionCheck.ReadSubTree,
+                                                             RegistryRights.QueryValues)) 
                 {
-                    // The key is opened read-only with query rights. If the key is absent, or the
-                    // read throws (the error is logged), the caller's default is returned.
-                    using (
-                        RegistryKey subKey = Registry.CurrentUser
-                                                     .OpenSubKey(ConfigRoot,
-                                                                 RegistryKeyPermissionCheck.ReadSubTree,
-                                                                 RegistryRights.QueryValues)) 
+                    if (subKey != null)
                     {
-                        if (subKey != null)
-                        {
-                            object v = subKey.GetValue(key, defaultValue);
-                            return v;
-                        }
+                        return subKey.GetValue(key, defaultValue);
                     }
                 }
-                catch (Exception e)
-                {
-                    Log.Error("Registry read error for " + key, e);
-                }
+            }
+            catch (Exception e)
+            {
+                Log.Error("Registry read error for " + key, e);
             }
             return defaultValue;
         }

@@ -115,9 +115,7 @@ namespace pridarix.Server.WS.Services
 
         try
         {
-          if (tcs.Task.Wait (TimeSpan.FromSeconds (5)))
-          {
-          }
+          tcs.Task.Wait (TimeSpan.FromSeconds (5));
         }
         catch (AggregateException ex)
         {
@@ -126,15 +124,13 @@ namespace pridarix.Server.WS.Services
         }
       }
 
-      var response = new Response
+      return new Response
       {
-        SessionProtocol = this.Client.SessionData.ConnectedProtocolVersion,
+        SessionProtocol = Client.SessionData.ConnectedProtocolVersion,
         PID = pid,
         WiaMode = ScanRegConfig.Instance.WiaMode,
         Slots = FixSlotConfigs (ScanRegConfig.Instance.Slots)
       };
-
-      return response;
     }
 
     [JsonObject (MemberSerialization.OptIn)]
@@ -213,7 +209,7 @@ namespace pridarix.Server.WS.Services
       public Features ()
       {
         TwainScan = File.Exists (ClientSetupRegConfig.Instance.TwainScan) ? ClientSetupRegConfig.Instance.TwainScanVersionString ?? "1.0" : null;
-        WiaScan = (int)ScanRegConfig.Instance.WiaMode != 0;
+        WiaScan = ScanRegConfig.Instance.WiaMode != WiaEnabled.Disabled;
       }
     }
 
@@ -222,7 +218,7 @@ namespace pridarix.Server.WS.Services
       if (Client.SessionData.IsProtocolAtLeast (new Version (1, 1)))
         return slots;
 
-      // protokoll 1.0 mód visszaadjuk a stringet
+      // protocol 1.0: the slot strings, without those of simulated devices (v2 settings)
       return slots.Select (d => RemoveSimulatedV2 (d)).ToDictionary (d => d.Key, d => d.Value);
     }
 
@@ -271,12 +267,12 @@ namespace pridarix.Server.WS.Services
     {
       public ExeInfo ()
       {
-        var ver = Belmeto.Configuration.Application.AssemblyHelper.EntryAssembly.GetName ().Version;
+        var ver = AssemblyHelper.EntryAssembly.GetName ().Version;
         Version = ver.Revision == 0
           ? ver.ToString (3)
           : ver.ToString (4);
 
-        Configuration = Belmeto.Configuration.Application.AssemblyHelper.EntryAssembly.GetBuildConfiguration () ?? "Unknown";
+        Configuration = AssemblyHelper.EntryAssembly.GetBuildConfiguration () ?? "Unknown";
         OSPlatform = System.Environment.Is64BitOperatingSystem ? "x64" : "x86";
       }
 
@@ -297,11 +293,11 @@ namespace pridarix.Server.WS.Services
 
       [JsonProperty ("installedPerUserClientVersion")]
       [JsonConverter (typeof (VersionConverter))]
-      public Version InstalledPerUserClientVersion => Dms.Common.Configuration.Registry.ClientSetupRegConfig.Instance.HKCUVersion;
+      public Version InstalledPerUserClientVersion => ClientSetupRegConfig.Instance.HKCUVersion;
 
       [JsonProperty ("installedAllUserClientVersion")]
       [JsonConverter (typeof (VersionConverter))]
-      public Version InstalledAllUserClientVersion => Dms.Common.Configuration.Registry.ClientSetupRegConfig.Instance.HKLMVersion;
+      public Version InstalledAllUserClientVersion => ClientSetupRegConfig.Instance.HKLMVersion;
 
       #endregion
 

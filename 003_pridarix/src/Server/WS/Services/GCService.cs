@@ -126,7 +126,7 @@ namespace pridarix.Server.WS.Services
             public int SkippedCount { get; set; }
         }
 
-        public GCService(GCService.Params args)
+        public GCService(Params args)
         {
             if (args == null)
                 throw new ArgumentNullException(nameof(args));
@@ -135,7 +135,7 @@ namespace pridarix.Server.WS.Services
             _now = DateTime.Now;
         }
 
-        public GCService.Params Args { get; }
+        public Params Args { get; }
 
         public ResponseBaseMessage Run()
         {
@@ -146,7 +146,7 @@ namespace pridarix.Server.WS.Services
             //  if ParamsModel has not Files member specified, read all files in temporary folder.
             //  If Files member is specified, list of file is created from this list.
             //  All not existing files are removed from list.
-            if (Args.Files != null)  //  if not specified, 
+            if (Args.Files != null)
             files = Args.Files
                 .Where(f => !f.Contains("..") && !f.Contains('/') && !f.Contains('\\') && !f.Contains(':'))
                 .Select(f => Path.Combine(tempDir, f))

@@ -59,7 +59,7 @@ namespace pridarix.Server.WS.Services
         public ResponseBaseMessage Run()
         {
             // check flags
-            int flags = Args.Flags ?? 64;
+            int flags = Args.Flags ?? (int) X509KeyUsageFlags.NonRepudiation;
             X509KeyUsageFlags keyUsageFlags = (X509KeyUsageFlags) (flags & 33023);
             if ((int) keyUsageFlags != flags)
             {

@@ -380,7 +380,7 @@ namespace pridarix.Server.WS.Services.TwainScan.ntclscan
 					requestStream.Write(postHeaderBytes, 0, postHeaderBytes.Length);
 
 					// Write out the file contents
-					byte[] buffer = new Byte[checked((uint)Math.Min(4096, (int)fileStream.Length))];
+					byte[] buffer = new byte[Math.Min(4096, (int)fileStream.Length)];
 					int bytesRead = 0;
 					step = "uf.send";
 					while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0)

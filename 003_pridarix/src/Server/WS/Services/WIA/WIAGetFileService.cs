@@ -66,10 +66,6 @@ namespace pridarix.Server.WS.Services.WIA
             byte[] data = File.ReadAllBytes(fi.FullName);
             sb.Append(Convert.ToBase64String(data));
             //} base64
-            if (Args.UseDataUri)
-            {
-                //end of data uri
-            }
 
             // FileSize counts raw bytes. DataSize counts the returned text, including any data URI
             // prefix. For example, 3 bytes become 4 base64 characters.
