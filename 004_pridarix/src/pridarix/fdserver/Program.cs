@@ -37,8 +37,7 @@ namespace pridarix.fdserver
 
                 // Routes Debug output to the console as well. Debug calls are compiled in only
                 // when DEBUG is defined.
-                var debugConsole = new TextWriterTraceListener(Console.Out);
-                Debug.Listeners.AddRange(new TraceListener[] {debugConsole});
+                Debug.Listeners.Add(new TextWriterTraceListener(Console.Out));
 
                 Log.Debug($"User={WindowsIdentity.GetCurrent().Name}, " +
                           $"IsElevated={RunContext.IsElevated}, Is64BitProcess={Environment.Is64BitProcess}, " +

@@ -9,7 +9,7 @@ namespace pridarix.fdserver
         {
             // Each lambda names one type from a bundled assembly. The entries from pridarix.SelfCheck
             // follow these five.
-            var validationStatements = new Func<Type>[]
+            return new Func<Type>[]
                 {
                     () => typeof(Belmeto.Configuration.Registry.RegConfigManager), // Belmeto
                     () => typeof(Belmeto.CommandLine.CommandLineParser), // Belmeto.CommandLine
@@ -18,10 +18,7 @@ namespace pridarix.fdserver
                     () => typeof(Newtonsoft.Json.JsonConvert)
                 }
                 .Concat(pridarix.SelfCheck.Execute())
-                .ToArray()
-                ;
-
-            return validationStatements;
+                .ToArray();
         }
     }
 }
