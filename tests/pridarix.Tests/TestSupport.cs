@@ -28,7 +28,7 @@ namespace pridarix.Tests
         internal static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(TestFolder));
 
         /// <summary>The built program's folder: fdserver.exe with its settings file.</summary>
-        internal static string ProgramFolder => Path.Combine(Root, "004_pridarix", "bin", Configuration, "net48");
+        internal static string ProgramFolder => Path.Combine(Root, "fdserver", "bin", Configuration, "net48");
 
         private static string FindRoot(string dir) =>
             File.Exists(Path.Combine(dir, "pridarix.sln")) ? dir : FindRoot(Path.GetDirectoryName(dir));
