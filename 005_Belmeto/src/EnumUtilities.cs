@@ -16,11 +16,11 @@ namespace Belmeto
             // Only T is checked, because src always has type T.
             if (!typeof(T).IsEnum) throw new ArgumentException(String.Format("Argumnent {0} is not an Enum", typeof(T).FullName));
 
-            var Arr = (T[])(Enum.GetValues(src.GetType()));
-            var j = Array.IndexOf<T>(Arr, src) + 1;
+            var values = (T[])Enum.GetValues(src.GetType());
+            var next = Array.IndexOf(values, src) + 1;
             // Past the last declared value it wraps around, so Next of the last value returns the
             // first.
-            return (Arr.Length == j) ? Arr[0] : Arr[j];
+            return (values.Length == next) ? values[0] : values[next];
         }
     }
 }

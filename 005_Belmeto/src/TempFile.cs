@@ -92,12 +92,12 @@ namespace Belmeto
             // Path.GetTempFileName creates a zero-byte file, and the move renames that file. The
             // new name is therefore already taken on disk, which is why only registration follows.
             // File.Move throws if the target already exists.
-            var thisFilename        = Path.GetTempFileName();
-            var changedExtensionPdf = Path.ChangeExtension(thisFilename, extension);
+            var tempFileName         = Path.GetTempFileName();
+            var changedExtensionName = Path.ChangeExtension(tempFileName, extension);
 
-            File.Move(thisFilename, changedExtensionPdf);
+            File.Move(tempFileName, changedExtensionName);
 
-            return new TempFile(changedExtensionPdf, true);
+            return new TempFile(changedExtensionName, true);
         }
 
         /// <summary>
